@@ -143,7 +143,7 @@ namespace Other_DLL
         public bool Loop_Max_Min_Volt()
         {
             bool Result = true;
-            string Path = Environment.CurrentDirectory + @"\Results\";
+            string Path = Environment.CurrentDirectory + @"/Results/";
             string ExcelName = DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-SP.csv";
             FileStream fs = new FileStream(Path + ExcelName, FileMode.Create, FileAccess.Write);    //存数据为逻辑线性表
             StreamWriter sw = new StreamWriter(fs);
@@ -200,7 +200,7 @@ namespace Other_DLL
             bool Result = true;
             WirelessCharge.Enable_Power_Protection = false;
 
-            string Path = Environment.CurrentDirectory + @"\Results\";
+            string Path = Environment.CurrentDirectory + @"/Results/";
             string ExcelName = DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-PowerSupply.csv";
 
             int Intervals = int.Parse(IniFile.ReadINI("Loop_Read_PowerSupply", "Intervals_ms", "10", IniFile.ModelConfigIniFilePath));
