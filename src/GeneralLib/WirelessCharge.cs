@@ -264,6 +264,7 @@ namespace GeneralLib
             public string Connect()
             {
                 string[] Address = IniFile.ReadINI("Instrument", Name, "", IniFile.ModelConfigIniFilePath).Split(':');
+                Stream?.Close();
                 Stream = new TcpClient(Address[0], int.Parse(Address[1])).GetStream();
                 return Send("*IDN?", false, false);
             }

@@ -21,8 +21,6 @@ namespace FTDI
         public struct ChannelConfig
         {
             public uint ClockRate;
-            public byte LatencyTimer;
-            public uint Options;
         }
 
         private static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("BENCH_I2C_PORT") ?? "5028");
@@ -49,6 +47,7 @@ namespace FTDI
             handle = IntPtr.Zero;
             try
             {
+                Reader?.Close();
                 TcpClient Link = new TcpClient();
                 Link.Connect(IPAddress.Loopback, Port);
                 Reader = new StreamReader(Link.GetStream());
