@@ -50,7 +50,6 @@ namespace Other_DLL
                 Console.WriteLine("[ERROR]:" + err.Message);
                 return false;
             }
-            finally { }
         }
 
         /// <summary>
@@ -429,7 +428,7 @@ namespace Other_DLL
             //*************************************************
             ExcelManager excel = new ExcelManager();
             excel.Visible = true; //显示excel窗口
-            excel.File.Open(Excel_file); ;
+            excel.File.Open(Excel_file);
             excel.Sheet.Select("Auto_Rx_Load_Test");  // 激活Sheet
             excel.Sheet.Activate();  // Make sheet visible 
 
