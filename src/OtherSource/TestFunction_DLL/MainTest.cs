@@ -161,10 +161,8 @@ namespace Other_DLL
 
                 do
                 {                 
-                    double Mathmax = 0;
-                    double Mathmin = 0;
-                    Mathmax = General.Get_Set_Oscilloscope(WirelessCharge.OscGetSet.Get.ChannelMeasurement_Min, 1, 0, false, ":MEAS:VMAX? MATH1", false);
-                    Mathmin = General.Get_Set_Oscilloscope(WirelessCharge.OscGetSet.Get.ChannelMeasurement_Min, 1, 0, false, ":MEAS:VMIN? MATH1", false);
+                    double Mathmax = General.Get_Set_Oscilloscope(WirelessCharge.OscGetSet.Get.ChannelMeasurement_Min, 1, 0, false, ":MEAS:VMAX? MATH1", false);
+                    double Mathmin = General.Get_Set_Oscilloscope(WirelessCharge.OscGetSet.Get.ChannelMeasurement_Min, 1, 0, false, ":MEAS:VMIN? MATH1", false);
 
                     returnValue = string.Format("{0} ,{1:f4} ,{2:f4} ", DateTime.Now, Mathmax, Mathmin);
                     Console.WriteLine(returnValue);
