@@ -189,7 +189,7 @@ namespace Other_DLL
         }
 
         /// <summary>
-        ///  电源官员：循环读取输出电压电流数据并显示
+        ///  电源：循环读取输出电压电流数据并显示
         /// </summary>
         /// <returns></returns>
         public bool Loop_Read_PowerSupply()
